@@ -1,0 +1,73 @@
+using BepInEx.Configuration;
+
+namespace BurrowWolf
+{
+    // Central language switch. Translate() returns the string for the active
+    // language.
+    internal static class ConfigBinder
+    {
+        /// <summary>
+        /// A compile-time constant, so each build uses one language throughout and Translate and
+        /// Bind still take both strings.
+        /// </summary>
+        internal const bool EN = true;
+        internal const bool BLIND = false;
+
+        internal static string Translate(string es, string en)
+        {
+            return EN ? en : es;
+        }
+
+        // Spanish names in the public config file become English for English
+        // builds, without losing the player's values.
+        private static readonly System.Collections.Generic.Dictionary<string, string> Sections =
+            new System.Collections.Generic.Dictionary<string, string>
+            {
+                { "Prueba", "Testing" },
+                { "Aspecto", "Looks" },
+                { "Aparicion", "Spawning" },
+                { "Caza", "Hunting" },
+                { "Estres", "Stress" },
+                { "Depuracion", "Debug" },
+                { "Sonido", "Sound" },
+            };
+
+        private static readonly System.Collections.Generic.Dictionary<string, string> Keys =
+            new System.Collections.Generic.Dictionary<string, string>
+            {
+                { "ModoPrueba", "TestMode" }, { "DistanciaPrueba", "TestDistance" },
+                { "ForzarVariante", "ForceVariant" }, { "Tamano", "Size" },
+                { "LunasDesierto", "DesertMoons" }, { "Probabilidad", "Chance" },
+                { "Sistema", "SpawnSystem" }, { "Rareza", "Rarity" },
+                { "MaximoLobos", "MaxWolves" }, { "Lunas", "Moons" },
+                { "RadioTerritorio", "TerritoryRadius" },
+                { "RadioPeriferia", "PeripheryRadius" }, { "DistanciaNave", "ShipDistance" },
+                { "VelocidadSubterranea", "UndergroundSpeed" },
+                { "AlcanceSalto", "LeapRange" }, { "PreparacionSalto", "LeapWindup" },
+                { "Dano", "Damage" }, { "Vida", "Health" },
+                { "SegundosRetirada", "RetreatSeconds" },
+                { "RecuperacionMin", "RecoverMin" }, { "RecuperacionMax", "RecoverMax" },
+                { "RadioPercepcion", "PerceptionRadius" }, { "EscanerEnterrado", "ScanWhileBuried" },
+                { "Multiplicador", "Multiplier" }, { "Recuperacion", "Recovery" },
+                { "Lineas", "Lines" }, { "Volumen", "Volume" },
+                { "DistanciaAullido", "HowlDistance" }
+            };
+
+        // Every config binding goes through here: English builds get English
+        // sections, keys and descriptions.
+        internal static ConfigEntry<T> Bind<T>(ConfigFile c, string section, string key,
+            T def, string descEs, string descEn)
+        {
+            string s;
+            // A section or key missing from these tables keeps the name it was passed with, so the
+            // same call works for names with no English entry.
+            if (Sections.TryGetValue(section, out s)) section = s;
+            string k;
+            if (Keys.TryGetValue(key, out k)) key = k;
+            bool en = EN;
+            // BepInEx keeps a value already stored under this section and key; the default only
+            // fills a missing entry.
+            return c.Bind(section, key, def, en ? descEn : descEs);
+        }
+    }
+}
