@@ -373,8 +373,8 @@ namespace GameNetcodeStuff
 
         private void KillPlayer(CauseOfDeath cause)
         {
+            // The client keeps its player slot (isPlayerControlled) while it spectates.
             isPlayerDead = true;
-            isPlayerControlled = false;
             causeOfDeath = cause;
 
             var body = new GameObject(playerUsername + " body");

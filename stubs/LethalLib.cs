@@ -16,6 +16,7 @@ namespace LethalLib.Modules
             var go = new GameObject(name);
             // Inactive first, so components added later don't wake up on the prefab itself.
             go.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(go);
             go.AddComponent<NetworkObject>();
             Registered.Add(go);
             return go;

@@ -31,6 +31,13 @@ namespace UnityEngine
             if (!IsNull(o)) Engine.pendingDestroy.Add((o, Time.time + t));
         }
 
+        // Kept when Engine.Reset loads a new scene.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            go.transform.root.gameObject.persistent = true;
+        }
+
         public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -64,6 +71,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
+        internal bool persistent;
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; private set; }
@@ -353,11 +361,11 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every object and sets the clock back to zero.
+        // Loads a new, empty scene: destroys every object not kept with DontDestroyOnLoad, and sets the
+        // clock back to zero.
         public static void Reset()
         {
-            foreach (var go in objects.ToArray()) DestroyNow(go);
-            objects.Clear();
+            foreach (var go in objects.ToArray()) if (!go.transform.root.gameObject.persistent) DestroyNow(go);
             pendingDestroy.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
