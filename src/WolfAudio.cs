@@ -71,7 +71,7 @@ namespace BurrowWolf
                 }
                 else ambientTarget = 0f;
             }
-            if (key != null) { ambientTarget = volume; ambient.maxDistance = maxDist; }
+            if (key != null && Plugin.Sounds.ContainsKey(key)) { ambientTarget = volume; ambient.maxDistance = maxDist; }
         }
 
         internal void Stress(float s01, bool exposed)

@@ -1,4 +1,6 @@
-// Stand-in for the Unity engine's navigation (UnityEngine.AI): walkable ground is the upward-facing surfaces of solid colliders; agents move straight toward their destination over it.
+// Stand-in for the Unity engine's navigation (UnityEngine.AI): walkable ground is the upward-facing surfaces of solid colliders, clear of obstacles; agents move straight toward their destination over it.
+using System.Collections.Generic;
+
 namespace UnityEngine.AI
 {
     public struct NavMeshHit
@@ -16,11 +18,11 @@ namespace UnityEngine.AI
         // Walkable: a box face or a terrain whose normal is at most about 45° from straight up.
         const float MinUp = 0.7f;
 
-        // Every area is walkable here, so areaMask is not looked at.
+        // Every area is walkable here, so areaMask is not looked at. Ground under an obstacle is not:
+        // the mesh is baked for an agent 1.8 m tall and 0.4 m wide.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = default;
-            float best = maxDistance;
+            var found = new List<NavMeshHit>();
             foreach (var c in Object.FindObjectsOfType<Collider>())
             {
                 if (!c.enabled || c.isTrigger) continue;
@@ -35,12 +37,13 @@ namespace UnityEngine.AI
                         // Nearest point of this face: the clamped point pushed onto the face's plane.
                         Vector3 p = center + rot * Collider.With(local, i, s * Collider.Get(half, i));
                         float d = (p - sourcePosition).magnitude;
-                        if (d > best) continue;
-                        best = d;
-                        hit = new NavMeshHit { position = p, hit = true, distance = d, normal = n };
+                        if (d <= maxDistance) found.Add(new NavMeshHit { position = p, hit = true, distance = d, normal = n });
                     }
                 }
             }
+            found.Sort((a, b) => a.distance.CompareTo(b.distance));
+            hit = found.Find(h => !Physics.CheckCapsule(h.position + Vector3.up * 0.45f, h.position + Vector3.up * 1.4f, 0.4f,
+                Physics.AllLayers, QueryTriggerInteraction.Ignore));
             return hit.hit;
         }
     }
@@ -100,7 +103,10 @@ namespace UnityEngine.AI
             float want = autoBraking ? Mathf.Min(speed, Mathf.Sqrt(2f * acceleration * left)) : speed;
             float current = Mathf.MoveTowards(Flat(velocity).magnitude, want, acceleration * dt);
             Vector3 next = pos + (left > 0f ? to.normalized * Mathf.Min(current * dt, left) : Vector3.zero);
-            if (NavMesh.SamplePosition(next, out var ground, Reach, NavMesh.AllAreas)) next = ground.position;
+            // An obstacle stops it: the walkable ground nearest a step into it lies to one side.
+            if (!NavMesh.SamplePosition(next, out var ground, Reach, NavMesh.AllAreas) || Flat(ground.position - next).sqrMagnitude > 1e-4f)
+                next = pos;
+            else next = ground.position;
             velocity = (next - pos) / dt;
             transform.position = next;
             Vector3 heading = Flat(velocity);
