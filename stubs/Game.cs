@@ -9,11 +9,6 @@ using UnityEngine.AI;
 public enum CauseOfDeath
 {
     Unknown,
-    Bludgeoning,
-    Gravity,
-    Blast,
-    Strangulation,
-    Suffocation,
     Mauling,
 }
 
@@ -63,9 +58,7 @@ public class SelectableLevel : ScriptableObject
     public bool planetHasTime = true;
     public bool spawnEnemiesAndScrap = true;
     public bool levelIncludesSnowFootprints;
-    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
-    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public int maxOutsideEnemyPowerCount = 8;
 }
 
@@ -134,9 +127,6 @@ public class EnemyAI : NetworkBehaviour
     public SkinnedMeshRenderer[] skinnedMeshRenderers;
     public MeshRenderer[] meshRenderers;
     public bool isEnemyDead;
-    public bool isOutside;
-
-    private float nextAIInterval;
 
     public virtual void Start()
     {
@@ -144,12 +134,8 @@ public class EnemyAI : NetworkBehaviour
         if (rm != null && !rm.SpawnedEnemies.Contains(this)) rm.SpawnedEnemies.Add(this);
     }
 
-    // Runs DoAIInterval every AIIntervalTime seconds while alive.
     public virtual void Update()
     {
-        if (isEnemyDead || Time.time < nextAIInterval) return;
-        nextAIInterval = Time.time + AIIntervalTime;
-        DoAIInterval();
     }
 
     public virtual void OnDestroy()
@@ -205,7 +191,6 @@ public class DeadBodyInfo : MonoBehaviour
     public Rigidbody attachedLimb;
     public Transform attachedTo;
     public bool matchPositionExactly;
-    public CauseOfDeath causeOfDeath;
 
     // While held, the whole body moves so that the held limb sits at attachedTo.
     private void Update()
@@ -228,13 +213,9 @@ public class StartOfRound : MonoBehaviour
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Default", "Room", "Colliders", "Terrain");
 
-    private void Awake()
-    {
-        Instance = this;
-        Enemies.AddToLevels(levels);
-    }
+    private void Awake() { Instance = this; }
 
-    // The mod patches this method. Levels set after Awake get their registered enemies here.
+    // The mod patches this method. The levels get their registered enemies here.
     private void Start()
     {
         if (currentLevel == null && levels.Length > 0) currentLevel = levels[0];
@@ -254,14 +235,8 @@ public class RoundManager : MonoBehaviour
 
     private void OnDestroy() { if (Instance == this) Instance = null; }
 
-    public GameObject SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    public GameObject SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType)
     {
-        if (enemyType == null)
-        {
-            var level = StartOfRound.Instance != null ? StartOfRound.Instance.currentLevel : null;
-            if (level == null || enemyNumber < 0 || enemyNumber >= level.Enemies.Count) return null;
-            enemyType = level.Enemies[enemyNumber].enemyType;
-        }
         var go = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
         go.SetActive(true);
         var netObj = go.GetComponent<NetworkObject>();
@@ -340,7 +315,6 @@ namespace GameNetcodeStuff
         public Camera gameplayCamera;
         public DeadBodyInfo deadBody;
         public int health = 100;
-        public CauseOfDeath causeOfDeath;
 
         // Ragdoll parts left on death, with their offsets from the feet.
         private static readonly (string name, Vector3 offset)[] RagdollParts =
@@ -353,29 +327,19 @@ namespace GameNetcodeStuff
             ("thigh.R", new Vector3(0.12f, 0.75f, 0f)),
         };
 
-        private void Awake()
-        {
-            if (gameplayCamera != null) return;
-            var cam = new GameObject("PlayerCamera");
-            cam.transform.SetParent(transform, false);
-            cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            gameplayCamera = cam.AddComponent<Camera>();
-        }
-
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true,
             CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false,
             Vector3 force = default)
         {
             if (isPlayerDead || !isPlayerControlled) return;
             health = Mathf.Max(0, health - damageNumber);
-            if (health <= 0) KillPlayer(causeOfDeath);
+            if (health <= 0) KillPlayer();
         }
 
-        private void KillPlayer(CauseOfDeath cause)
+        private void KillPlayer()
         {
             // The client keeps its player slot (isPlayerControlled) while it spectates.
             isPlayerDead = true;
-            causeOfDeath = cause;
 
             var body = new GameObject(playerUsername + " body");
             body.transform.position = transform.position;
@@ -390,7 +354,6 @@ namespace GameNetcodeStuff
             }
             deadBody = body.AddComponent<DeadBodyInfo>();
             deadBody.bodyParts = parts;
-            deadBody.causeOfDeath = cause;
         }
     }
 }

@@ -25,28 +25,11 @@ namespace LethalLib.Modules
 
     public static class Levels
     {
-        // A level matches a flag named like its object name (e.g. "VowLevel"); other levels count as Modded.
         [Flags]
         public enum LevelTypes
         {
             None = 0,
-            ExperimentationLevel = 1 << 0,
-            AssuranceLevel = 1 << 1,
-            VowLevel = 1 << 2,
-            Vanilla = ExperimentationLevel | AssuranceLevel | VowLevel,
-            Modded = 1 << 10,
             All = -1,
-        }
-
-        internal static bool Matches(LevelTypes flags, SelectableLevel level)
-        {
-            if (flags == LevelTypes.All) return true;
-            if (level.name != null && Enum.IsDefined(typeof(LevelTypes), level.name))
-            {
-                var t = (LevelTypes)Enum.Parse(typeof(LevelTypes), level.name);
-                if (t != LevelTypes.None && (t & LevelTypes.Vanilla) == t) return (flags & t) != 0;
-            }
-            return (flags & LevelTypes.Modded) != 0;
         }
     }
 
@@ -81,21 +64,17 @@ namespace LethalLib.Modules
             });
         }
 
-        // Called by the game stand-in when a round starts: each registered enemy goes once into the
-        // matching levels' list for its spawn type.
+        // Called by the game stand-in when a round starts: each registered outside enemy goes once into
+        // the outside-enemy list of the levels its flags name.
         internal static void AddToLevels(SelectableLevel[] levels)
         {
-            if (levels == null) return;
             foreach (var level in levels)
             {
-                if (level == null) continue;
                 foreach (var se in spawnableEnemies)
                 {
-                    if (se.enemy == null || !Levels.Matches(se.levelFlags, level)) continue;
-                    var list = se.spawnType == SpawnType.Outside ? level.OutsideEnemies
-                        : se.spawnType == SpawnType.Daytime ? level.DaytimeEnemies : level.Enemies;
-                    if (list.Exists(e => e.enemyType == se.enemy)) continue;
-                    list.Add(new SpawnableEnemyWithRarity { enemyType = se.enemy, rarity = se.rarity });
+                    if (se.spawnType != SpawnType.Outside || se.levelFlags == Levels.LevelTypes.None) continue;
+                    if (level.OutsideEnemies.Exists(e => e.enemyType == se.enemy)) continue;
+                    level.OutsideEnemies.Add(new SpawnableEnemyWithRarity { enemyType = se.enemy, rarity = se.rarity });
                 }
             }
         }

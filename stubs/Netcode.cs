@@ -33,8 +33,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -77,8 +75,6 @@ namespace Unity.Netcode
             if (IsListening) throw new InvalidOperationException("NetworkManager is already listening");
             Singleton = this;
             IsServer = server;
-            IsHost = server;
-            IsClient = true;
             IsListening = true;
             LocalClientId = localId;
             clientIds.Clear();
@@ -307,9 +303,6 @@ namespace Unity.Netcode
         private static NetworkManager Manager => NetworkManager.Singleton;
 
         public bool IsServer => Manager != null && Manager.IsServer;
-        public bool IsHost => Manager != null && Manager.IsHost;
-        public bool IsClient => Manager != null && Manager.IsClient;
-        public bool IsOwner => IsServer;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
 
         public ulong NetworkObjectId

@@ -61,12 +61,8 @@ namespace UnityEngine.AI
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public bool autoBraking { get; set; } = true;
-        public float stoppingDistance { get; set; }
         public Vector3 velocity { get; private set; }
         public bool hasPath { get; private set; }
-        public Vector3 destination { get => target; set => SetDestination(value); }
-        public float remainingDistance => hasPath ? Flat(target - transform.position).magnitude : 0f;
-        public bool isOnNavMesh => enabled && NavMesh.SamplePosition(transform.position, out _, Reach, NavMesh.AllAreas);
 
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
 
@@ -88,7 +84,6 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void ResetPath() => hasPath = false;
 
         internal override void EngineUpdate(float dt)
         {
@@ -98,7 +93,7 @@ namespace UnityEngine.AI
                 return;
             }
             Vector3 pos = transform.position, to = Flat(target - pos);
-            float left = Mathf.Max(to.magnitude - stoppingDistance, 0f);
+            float left = to.magnitude;
             // With autoBraking the speed is held to what can still stop at the end.
             float want = autoBraking ? Mathf.Min(speed, Mathf.Sqrt(2f * acceleration * left)) : speed;
             float current = Mathf.MoveTowards(Flat(velocity).magnitude, want, acceleration * dt);

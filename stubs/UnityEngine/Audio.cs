@@ -54,13 +54,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = this.data[(start + i) % this.data.Length];
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour

@@ -77,7 +77,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; private set; }
-        public int vertexCount => verts.Length;
 
         public Vector3[] vertices
         {
@@ -154,20 +153,7 @@ namespace UnityEngine
             subMeshes[submesh] = (int[])triangles.Clone();
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= subMeshes.Count)
-                throw new ArgumentOutOfRangeException(nameof(submesh), "Failed getting triangles. Submesh index is out of bounds.");
-            return (int[])subMeshes[submesh].Clone();
-        }
-
         public int blendShapeCount => shapes.Count;
-
-        public string GetBlendShapeName(int shapeIndex)
-        {
-            if (shapeIndex < 0 || shapeIndex >= shapes.Count) throw new ArgumentOutOfRangeException(nameof(shapeIndex));
-            return shapes[shapeIndex].Name;
-        }
 
         public int GetBlendShapeIndex(string blendShapeName) => shapes.FindIndex(s => s.Name == blendShapeName);
 
@@ -202,25 +188,6 @@ namespace UnityEngine
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        // A separate copy, as MeshFilter.mesh gives; arrays are never changed in place, so they can be shared.
-        internal Mesh Copy()
-        {
-            var m = new Mesh { name = name + " Instance", indexFormat = indexFormat };
-            m.verts = verts;
-            m.norms = norms;
-            m.uvs = uvs;
-            m.weights = weights;
-            m.poses = poses;
-            m.bounds = bounds;
-            m.subMeshes = new List<int[]>(subMeshes);
-            foreach (var s in shapes)
-            {
-                var c = new BlendShape { Name = s.Name };
-                c.Frames.AddRange(s.Frames);
-                m.shapes.Add(c);
-            }
-            return m;
-        }
     }
 
     public class Shader : Object
@@ -258,18 +225,6 @@ namespace UnityEngine
             keywords = new HashSet<string>();
         }
 
-        public Material(Material source)
-        {
-            if (source == null) throw new ArgumentNullException(nameof(source));
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            colors = new Dictionary<string, Color>(source.colors);
-            floats = new Dictionary<string, float>(source.floats);
-            textures = new Dictionary<string, Texture>(source.textures);
-            keywords = new HashSet<string>(source.keywords);
-        }
-
         public Shader shader { get; set; }
         // 2000 is the engine's "Geometry" queue, the default for opaque shaders.
         public int renderQueue { get; set; } = 2000;
@@ -277,14 +232,9 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
-        // Without the shader's property list, a property exists once it has been set.
-        public bool HasProperty(string name) => colors.ContainsKey(name) || floats.ContainsKey(name) || textures.ContainsKey(name);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat
@@ -330,7 +280,6 @@ namespace UnityEngine
         public int height { get; private set; }
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public bool isReadable => pixels != null;
 
         public bool LoadImage(byte[] data)
         {
@@ -349,27 +298,6 @@ namespace UnityEngine
             return true;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (pixels == null)
-                throw new InvalidOperationException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
-            int i = (Wrap(y, height) * width + Wrap(x, width)) * 4;
-            return new Color(pixels[i] / 255f, pixels[i + 1] / 255f, pixels[i + 2] / 255f, pixels[i + 3] / 255f);
-        }
-
-        private int Wrap(int v, int n)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Repeat: return ((v % n) + n) % n;
-                case TextureWrapMode.Mirror:
-                    int m = ((v % (2 * n)) + 2 * n) % (2 * n);
-                    return m < n ? m : 2 * n - 1 - m;
-                case TextureWrapMode.MirrorOnce: return Math.Min(v < 0 ? -v - 1 : v, n - 1);
-                default: return Math.Max(0, Math.Min(v, n - 1));
-            }
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (pixels == null)
@@ -381,8 +309,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] mats = new Material[0];
-        // Materials this renderer made or was given through material(s); those are not copied again.
-        private List<Material> own = new List<Material>();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -404,53 +330,8 @@ namespace UnityEngine
             set => mats = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        // As in the engine, reading material(s) gives this renderer its own copies of shared materials.
-        public Material material
-        {
-            get
-            {
-                if (mats.Length == 0) return null;
-                MakeOwn();
-                return mats[0];
-            }
-            set
-            {
-                sharedMaterial = value;
-                Own(value);
-            }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                MakeOwn();
-                return (Material[])mats.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                foreach (var m in mats) Own(m);
-            }
-        }
-
-        private void Own(Material m)
-        {
-            var list = new List<Material>(own) { m };
-            own = list;
-        }
-
-        private void MakeOwn()
-        {
-            var m = (Material[])mats.Clone();
-            for (int i = 0; i < m.Length; i++)
-            {
-                if (m[i] == null || own.Contains(m[i])) continue;
-                m[i] = new Material(m[i]) { name = m[i].name + " (Instance)" };
-                Own(m[i]);
-            }
-            mats = m;
-        }
+        // Nothing is drawn, so a renderer's own material is its shared one.
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     }
 
     public class MeshRenderer : Renderer
@@ -489,22 +370,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh own;
-
         public Mesh sharedMesh { get; set; }
-
-        // Reading gives this filter its own copy of a shared mesh, as in the engine.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null) sharedMesh = new Mesh();
-                else if (!ReferenceEquals(sharedMesh, own)) sharedMesh = sharedMesh.Copy();
-                own = sharedMesh;
-                return own;
-            }
-            set => sharedMesh = own = value;
-        }
     }
 
     public class LineRenderer : Renderer
@@ -567,21 +433,6 @@ namespace UnityEngine
                 Array.Sort(s, (a, b) => a.time.CompareTo(b.time));
                 k = s;
             }
-        }
-
-        // Linear between keys, held flat before the first and after the last.
-        public float Evaluate(float time)
-        {
-            if (k.Length == 0) return 0f;
-            if (time <= k[0].time) return k[0].value;
-            for (int i = 1; i < k.Length; i++)
-            {
-                if (time > k[i].time) continue;
-                float span = k[i].time - k[i - 1].time;
-                float t = span > 0f ? (time - k[i - 1].time) / span : 1f;
-                return k[i - 1].value + (k[i].value - k[i - 1].value) * t;
-            }
-            return k[k.Length - 1].value;
         }
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
@@ -849,7 +700,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
 
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
-            public int burstCount => ps.bursts.Length;
             public void SetBursts(Burst[] bursts) => ps.bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
             public Burst GetBurst(int index) => ps.bursts[index];
         }
