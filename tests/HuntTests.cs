@@ -232,6 +232,43 @@ namespace BurrowWolf.Tests
         }
 
         [Fact]
+        public void PerceptionWeighsSpeedCrouchAndLoadAndHearsNoise()
+        {
+            var w = Wolf(new Vector3(40f, 0f, 20f));
+            F("nextAttack").SetValue(w, 1e6f);
+            var p = moon.Player;
+            // The time of the newest observation of the player.
+            float Seen()
+            {
+                foreach (DictionaryEntry e in (IDictionary)Get<object>(w, "tracks"))
+                    return (float)e.Value.GetType().GetProperty("LastObs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(e.Value);
+                return -999f;
+            }
+            // 30 m away, walking across: walking is felt, crouching is not unless carrying weight.
+            bool Walk(bool crouch, float load, float speed)
+            {
+                p.transform.position = new Vector3(40f, 0f, 50f);
+                p.isCrouching = crouch;
+                p.carryWeight = load;
+                World.Run(2f);
+                float before = Seen();
+                for (int i = 0; i < 50; i++)
+                {
+                    p.transform.position += Vector3.right * speed * 0.02f;
+                    Engine.Step(0.02f);
+                }
+                return Seen() > before;
+            }
+            Assert.True(Walk(false, 1f, 3.5f));
+            Assert.False(Walk(true, 1f, 3.5f));
+            Assert.True(Walk(true, 1.6f, 3.5f));
+            Assert.False(Walk(false, 1f, 0f));
+            Engine.Step(0.02f);
+            RoundManager.Instance.PlayAudibleNoise(p.transform.position, 50f, 1f);
+            Assert.Equal(Time.time, Seen());
+        }
+
+        [Fact]
         public void WolfNetDropsServerPacketsFromClientsAndClientPacketsOnClients()
         {
             var w = Wolf(new Vector3(40f, 0f, -20f));
