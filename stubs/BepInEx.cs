@@ -37,14 +37,10 @@ namespace BepInEx
             SoftDependency = 2
         }
 
+        // The loader checks dependencies before loading; here there is nothing to check.
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public static class Paths
@@ -54,7 +50,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -66,7 +61,7 @@ namespace BepInEx
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             if (meta == null)
                 throw new InvalidOperationException($"{GetType().FullName} inherits from BaseUnityPlugin but has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }

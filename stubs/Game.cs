@@ -195,10 +195,8 @@ public class DeadBodyInfo : MonoBehaviour
     // While held, the whole body moves so that the held limb sits at attachedTo.
     private void Update()
     {
-        if (attachedLimb == null || attachedTo == null) return;
-        Vector3 offset = attachedTo.position - attachedLimb.transform.position;
-        if (!matchPositionExactly) offset *= Mathf.Clamp01(Time.deltaTime * 10f);
-        transform.position += offset;
+        if (attachedLimb == null || attachedTo == null || !matchPositionExactly) return;
+        transform.position += attachedTo.position - attachedLimb.transform.position;
     }
 }
 

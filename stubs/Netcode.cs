@@ -288,13 +288,10 @@ namespace Unity.Netcode
         private static ulong nextId = 1;
 
         public ulong NetworkObjectId { get; private set; }
-        public bool IsSpawned { get; private set; }
-
         public void Spawn(bool destroyWithScene = false)
         {
-            if (IsSpawned) throw new InvalidOperationException("Object is already spawned");
+            if (NetworkObjectId != 0) throw new InvalidOperationException("Object is already spawned");
             NetworkObjectId = nextId++;
-            IsSpawned = true;
         }
     }
 

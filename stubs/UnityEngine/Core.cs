@@ -230,7 +230,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public class Transform : Component
@@ -326,7 +325,6 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             var behaviours = new List<MonoBehaviour>();
             var parts = new List<Component>();
             foreach (var go in objects.ToArray())
@@ -364,7 +362,6 @@ namespace UnityEngine
             pendingDestroy.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
-            Time.frameCount = 0;
         }
 
         private static bool Runs(MonoBehaviour mb) => !mb.destroyed && mb.enabled && mb.gameObject.activeInHierarchy;

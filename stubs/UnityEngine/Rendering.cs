@@ -52,7 +52,6 @@ namespace UnityEngine
         }
 
         public Vector3 center { get => c; set => c = value; }
-        public Vector3 extents { get => e; set => e = value; }
         public Vector3 size { get => e * 2f; set => e = value * 0.5f; }
         public Vector3 min => c - e;
         public Vector3 max => c + e;
