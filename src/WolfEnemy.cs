@@ -482,7 +482,9 @@ namespace BurrowWolf
                 case WolfState.Underground: MoveUnderground(); break;
                 case WolfState.Ambush: ThinkAmbush(); break;
                 case WolfState.Commit: if (stateTime >= CommitDur) StartLeap(); break;
-                case WolfState.Leap: if (stateTime >= leapDur) EndLeap(); break;
+                // The leap's last pose (t = 1: landing dust, last bite check) comes before EndLeap
+                // moves the state on, as it does on clients.
+                case WolfState.Leap: if (stateTime >= leapDur) { UpdateLeapPose(true); EndLeap(); } break;
                 case WolfState.DigDown:
                     // Tras herir sigue deslizándose con el impulso del salto.
                     if (digMomentum && stateTime < 0.5f)
@@ -1651,9 +1653,9 @@ namespace BurrowWolf
             transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(0f, netYaw, 0f), Time.deltaTime * 10f);
         }
 
-        void UpdateLeapPose()
+        void UpdateLeapPose(bool landed = false)
         {
-            float t = Mathf.Clamp01((Time.time - leapT0) / Mathf.Max(0.05f, leapDur));
+            float t = landed ? 1f : Mathf.Clamp01((Time.time - leapT0) / Mathf.Max(0.05f, leapDur));
             // Landing dust fires once per leap. ApplyVisual clears leapLandedFx when a Leap state
             // begins.
             if (t >= 1f && !leapLandedFx)

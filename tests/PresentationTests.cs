@@ -173,22 +173,26 @@ namespace BurrowWolf.Tests
         [Fact]
         public void DirtBurstInSoilColoursRemovedAfter3_5s()
         {
-            World.NewMoon();
-            WolfFX.Burst(new Vector3(10f, 0f, 10f), "nieve", 1f);
-            var dirt = Named("WolfDirt").Single();
+            // The host's leap lands: one burst of strength 0.7 at the landing point.
+            var moon = World.NewMoon("Testing.ForceVariant=nieve");
+            moon.Landed();
+            var w = World.Spawn(new Vector3(40f, 0f, 5f));
+            moon.MissLeap(w);
+            var dirt = Named("WolfDirt").Last();
+            Assert.Equal(F<Vector3>(w, "leapTo") + Vector3.up * 0.05f, dirt.position);
             var parts = Enumerable.Range(0, dirt.childCount).Select(i => dirt.GetChild(i)).ToList();
             Assert.Equal(new[] { "Terrones", "Terrones", "Polvo" }, parts.Select(p => p.name));
             var ps = parts.Select(p => p.GetComponent<ParticleSystem>()).ToList();
             Assert.All(ps, p => Assert.True(p.isPlaying));
-            Assert.Equal(new[] { 30f, 22f, 8f }, ps.Select(p => p.emission.GetBurst(0).count.constant));
+            Assert.Equal(new[] { 21f, 15f, 5f }, ps.Select(p => p.emission.GetBurst(0).count.constant));
             Color Col(int i, string prop) => parts[i].GetComponent<ParticleSystemRenderer>().sharedMaterial.GetColor(prop);
             Assert.Equal(new Color(0.55f, 0.56f, 0.60f), Col(0, "_BaseColor"));
             Assert.Equal(new Color(0.92f, 0.94f, 0.97f), Col(1, "_BaseColor"));
             Assert.Equal(0.92f * 0.9f, Col(2, "_UnlitColor").r, 4);
             World.Run(3.4f);
-            Assert.Single(Named("WolfDirt"));
+            Assert.Contains(dirt, Named("WolfDirt"));
             World.Run(0.2f);
-            Assert.Empty(Named("WolfDirt"));
+            Assert.DoesNotContain(dirt, Named("WolfDirt"));
         }
 
         [Fact]
