@@ -37,9 +37,7 @@ namespace LethalLib.Modules
     {
         public enum SpawnType
         {
-            Default,
-            Daytime,
-            Outside,
+            Outside = 2,
         }
 
         public class SpawnableEnemy

@@ -7,9 +7,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Temp,
-        TempJob,
-        Persistent
+        Temp
     }
 }
 
@@ -19,11 +17,9 @@ namespace Unity.Netcode
 
     public enum NetworkDelivery
     {
-        Unreliable,
         UnreliableSequenced,
         Reliable,
-        ReliableSequenced,
-        ReliableFragmentedSequenced
+        ReliableSequenced
     }
 
     public class NetworkManager : MonoBehaviour
@@ -149,8 +145,6 @@ namespace Unity.Netcode
             if (size < 0) throw new ArgumentOutOfRangeException(nameof(size));
             state = new BufferState { Data = new byte[size], MaxSize = Math.Max(size, maxSize) };
         }
-
-        public int Length => state.Length;
 
         public byte[] ToArray()
         {

@@ -9,16 +9,12 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
+        Linear = 1
     }
 
     public enum AudioType
     {
-        UNKNOWN = 0,
-        MPEG = 13,
-        OGGVORBIS = 14,
-        WAV = 20
+        OGGVORBIS = 14
     }
 
     public class AudioClip : Object
@@ -185,7 +181,6 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
             DataProcessingError
         }
 

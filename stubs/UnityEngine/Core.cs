@@ -198,7 +198,7 @@ namespace UnityEngine
         public bool useGravity = true;
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube = 3 }
 
     public struct LayerMask
     {

@@ -15,9 +15,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 }
 
@@ -238,24 +236,18 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public class Texture : Object
@@ -459,10 +451,7 @@ namespace UnityEngine
 
     public enum ParticleSystemShapeType
     {
-        Sphere = 0,
-        Hemisphere = 2,
-        Cone = 4,
-        Box = 5
+        Cone = 4
     }
 
     public enum ParticleSystemCollisionType
@@ -473,15 +462,13 @@ namespace UnityEngine
 
     public enum ParticleSystemCollisionMode
     {
-        Collision3D = 0,
-        Collision2D = 1
+        Collision3D = 0
     }
 
     public enum ParticleSystemCollisionQuality
     {
         High = 0,
-        Medium = 1,
-        Low = 2
+        Medium = 1
     }
 
     public enum ParticleSystemRenderMode
