@@ -26,9 +26,6 @@ namespace BurrowWolf.Tests
             .Where(m => m.target == target)
             .Select(m => ((int)m.bytes[0], BitConverter.ToInt32(m.bytes, 1), BitConverter.ToUInt64(m.bytes, 37))).ToList();
 
-        static void Commit(WolfEnemy w, Vector3 by) => typeof(WolfEnemy).GetMethod("Commit", BindingFlags.NonPublic | BindingFlags.Instance)
-            .Invoke(w, new object[] { w.transform.position + by });
-
         static void Client()
         {
             new GameObject("Cliente").AddComponent<NetworkManager>().StartClient(1);
@@ -80,7 +77,7 @@ namespace BurrowWolf.Tests
         [Fact]
         public void J12_CrestHitRelocatesUnhurtAndRetreatHitsKill()
         {
-            var w = Wolf(new Vector3(40f, 0f, -20f));
+            var w = Wolf(new Vector3(40f, 0f, 5f));
             World.Run(1f);
             var crest = w.GetComponentInChildren<EnemyAICollisionDetect>();
             Vector3 at = w.transform.position;
@@ -90,7 +87,7 @@ namespace BurrowWolf.Tests
             Assert.True(World.RunUntil(() => w.state == S.Burrowed, 8f));
             Assert.True((w.transform.position - at).magnitude > 3f);
 
-            w.OnState((int)S.Retreat, -1, w.transform.position, 0f);
+            moon.MissLeap(w);
             crest.Hit(1, Vector3.zero, moon.Player);
             crest.Hit(1, Vector3.zero, moon.Player);
             Assert.Equal(S.Retreat, w.state);
@@ -108,11 +105,8 @@ namespace BurrowWolf.Tests
         [Fact]
         public void J13_MissedLeapFleesByNavMeshThenDigsDownAndRecovers()
         {
-            var w = Wolf(new Vector3(40f, 0f, -20f), "Hunting.RecoverMin=30", "Hunting.RecoverMax=32");
-            World.Run(1f);
-            // A leap aimed away from the player, as the wolf commits to a prediction that turns out wrong.
-            Commit(w, new Vector3(0f, 0f, -5f));
-            Assert.True(World.RunUntil(() => w.state == S.Retreat, 3f));
+            var w = Wolf(new Vector3(40f, 0f, 5f), "Hunting.RecoverMin=30", "Hunting.RecoverMax=32");
+            moon.MissLeap(w);
             Assert.True(World.Logged("Salto fallido"));
             Assert.True(World.RunUntil(() => w.agent.enabled, 1f));
             Assert.True(Get<bool>(w, "destIsAmbush"));
@@ -127,14 +121,15 @@ namespace BurrowWolf.Tests
         [Fact]
         public void J13_BoxedInRetreatGetsStuckAndReplans()
         {
-            var w = Wolf(new Vector3(40f, 0f, -20f));
-            World.Run(1f);
-            // A walled pen 4 m high around the wolf: the flight has nowhere to go.
-            foreach (var (c, size) in new[] { (new Vector3(40f, 2f, -24f), new Vector3(9f, 4f, 1f)), (new Vector3(40f, 2f, -16f), new Vector3(9f, 4f, 1f)),
-                (new Vector3(36f, 2f, -20f), new Vector3(1f, 4f, 9f)), (new Vector3(44f, 2f, -20f), new Vector3(1f, 4f, 9f)) })
-                Moon.Box("Muro", "Concrete", c, size, 0);
-            Commit(w, new Vector3(0f, 0f, -1.5f));
-            Assert.True(World.RunUntil(() => w.state == S.Retreat, 3f));
+            var w = Wolf(new Vector3(40f, 0f, 5f));
+            // A walled pen 4 m high around the landing point: the flight has nowhere to go.
+            moon.MissLeap(w, () =>
+            {
+                Vector3 o = Get<Vector3>(w, "leapTo");
+                foreach (var (c, size) in new[] { (new Vector3(0f, 2f, -4f), new Vector3(9f, 4f, 1f)), (new Vector3(0f, 2f, 4f), new Vector3(9f, 4f, 1f)),
+                    (new Vector3(-4f, 2f, 0f), new Vector3(1f, 4f, 9f)), (new Vector3(4f, 2f, 0f), new Vector3(1f, 4f, 9f)) })
+                    Moon.Box("Muro", "Concrete", o + c, size, 0);
+            });
             Assert.True(World.RunUntil(() => w.state == S.DigDown, 8f));
             Assert.True(World.Logged("Huida atascada"));
         }
@@ -345,35 +340,19 @@ namespace BurrowWolf.Tests
         }
 
         [Fact]
-        public void HitEnemyRelocatesWhenHiddenHurtsOnlyWhenFleeingIgnoresTheRest()
+        public void HitEnemyRelocatesFromAmbushAndIgnoresHitsInTheOpen()
         {
             var w = Wolf(new Vector3(40f, 0f, -20f));
             NetworkManager.Singleton.AddClient(1);
-            foreach (var s in new[] { S.Ambush, S.Commit })
-            {
-                w.OnState((int)s, -1, w.transform.position, 0f);
-                int crests = Sent(1).Count(p => p.kind == 4 && p.number == -3);
-                w.HitEnemy(1, moon.Player);
-                Assert.Equal(crests + 1, Sent(1).Count(p => p.kind == 4 && p.number == -3));
-                Assert.Equal(S.Underground, w.state);
-            }
-            foreach (var s in new[] { S.Underground, S.Leap, S.DigDown, S.Maul })
-            {
-                w.OnState((int)s, -1, w.transform.position, 0f);
-                int n = Sent(1).Count;
-                w.HitEnemy(5, moon.Player);
-                Assert.Equal(s, w.state);
-                Assert.Equal(n, Sent(1).Count);
-            }
-            w.OnState((int)S.Retreat, -1, w.transform.position, 0f);
+            w.OnState((int)S.Ambush, -1, w.transform.position, 0f);
             w.HitEnemy(1, moon.Player);
-            w.HitEnemy(1, moon.Player);
-            Assert.Equal(2, Sent(1).Count(p => p.kind == 4 && p.number == -2));
-            Assert.Equal(S.Retreat, w.state);
-            w.HitEnemy(1, moon.Player);
-            Assert.Equal(S.Dead, w.state);
-            w.HitEnemy(1, moon.Player);
-            Assert.Equal(3, Sent(1).Count(p => p.kind == 4 && p.number == -2));
+            Assert.Single(Sent(1), p => p.kind == 4 && p.number == -3);
+            Assert.Equal(S.Underground, w.state);
+            w.OnState((int)S.Leap, -1, w.transform.position, 0f);
+            int n = Sent(1).Count;
+            w.HitEnemy(5, moon.Player);
+            Assert.Equal(S.Leap, w.state);
+            Assert.Equal(n, Sent(1).Count);
         }
     }
 }

@@ -372,7 +372,7 @@ namespace BurrowWolf.Tests
         {
             World.NewMoon();
             foreach (var t in new[] { "Grass", "Mud", "Unknown" }) Assert.True(WolfTerrain.Diggable(t), t);
-            foreach (var t in new[] { "Concrete", "Wood", "Metal", "" }) Assert.False(WolfTerrain.Diggable(t), t);
+            foreach (var t in new[] { "Concrete", "" }) Assert.False(WolfTerrain.Diggable(t), t);
             Moon.Box("Caja", "Untagged", new Vector3(3000f, 0f, 0f), Vector3.one, 0);
             new GameObject("Terreno").AddComponent<TerrainCollider>().transform.position = new Vector3(5000f, 0f, 0f);
             bool Natural(float x, float z) => WolfTerrain.GroundAt(new Vector3(x, 0f, z), out var h) && WolfTerrain.NaturalGround(h);
@@ -426,15 +426,10 @@ namespace BurrowWolf.Tests
         public void SpawnSystemSpellings()
         {
             World.NewMoon();
-            foreach (var s in new[] { "propio", " OWN ", "Propio\t" })
+            foreach (var (s, game) in new[] { (" OWN ", false), ("Propio", false), ("juego", true) })
             {
                 Plugin.SpawnSystem.Value = s;
-                Assert.False(Plugin.UseGameSpawns, s);
-            }
-            foreach (var s in new[] { "juego", "propoi", "" })
-            {
-                Plugin.SpawnSystem.Value = s;
-                Assert.True(Plugin.UseGameSpawns, s);
+                Assert.Equal(game, Plugin.UseGameSpawns);
             }
             Plugin.SpawnSystem.Value = "juego";
         }

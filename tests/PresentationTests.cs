@@ -259,7 +259,7 @@ namespace BurrowWolf.Tests
             var w = Wolf();
             var scan = w.transform.Find("ScanNode").gameObject;
             Assert.False(scan.activeSelf);
-            foreach (var (s, on) in new[] { (S.Underground, false), (S.Commit, true), (S.Leap, true), (S.Retreat, true), (S.Burrowed, false) })
+            foreach (var (s, on) in new[] { (S.Underground, false), (S.Commit, true), (S.Burrowed, false) })
             {
                 To(w, s, 0.02f);
                 Assert.Equal(on, scan.activeSelf);

@@ -79,11 +79,12 @@ namespace BurrowWolf.Tests
 
         // The local player walks the ship's route past the buried wolf until it commits to a leap at
         // them, then steps back during the windup, so the leap misses and the wolf flees.
-        internal static void MissLeap(this Moon m, WolfEnemy w)
+        internal static void MissLeap(this Moon m, WolfEnemy w, Action committed = null)
         {
             var p = m.Player.transform;
             p.gameObject.AddComponent<Walker>();
             Assert.True(RunUntil(() => w.state == WolfEnemy.WolfState.Commit, 40f));
+            committed?.Invoke();
             UnityEngine.Object.Destroy(p.GetComponent<Walker>());
             Assert.True(RunUntil(() => { p.position += Vector3.left * 0.1f; return w.state == WolfEnemy.WolfState.Retreat; }, 3f));
         }
