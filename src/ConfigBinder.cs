@@ -30,6 +30,7 @@ namespace BurrowWolf
                 { "Estres", "Stress" },
                 { "Depuracion", "Debug" },
                 { "Sonido", "Sound" },
+                { "Interno", "Internal" },
             };
 
         private static readonly System.Collections.Generic.Dictionary<string, string> Keys =
@@ -50,7 +51,8 @@ namespace BurrowWolf
                 { "RadioPercepcion", "PerceptionRadius" }, { "EscanerEnterrado", "ScanWhileBuried" },
                 { "Multiplicador", "Multiplier" }, { "Recuperacion", "Recovery" },
                 { "Lineas", "Lines" }, { "Volumen", "Volume" },
-                { "DistanciaAullido", "HowlDistance" }
+                { "DistanciaAullido", "HowlDistance" },
+                { "ValoresActualizados", "DefaultsUpdated" }
             };
 
         // Every config binding goes through here: English builds get English
@@ -59,15 +61,25 @@ namespace BurrowWolf
             T def, string descEs, string descEn)
         {
             string s;
+            string oldSection = section, oldKey = key;
             // A section or key missing from these tables keeps the name it was passed with, so the
             // same call works for names with no English entry.
-            if (Sections.TryGetValue(section, out s)) section = s;
+            if (EN && Sections.TryGetValue(section, out s)) section = s;
             string k;
-            if (Keys.TryGetValue(key, out k)) key = k;
+            if (EN && Keys.TryGetValue(key, out k)) key = k;
             bool en = EN;
             // BepInEx keeps a value already stored under this section and key; the default only
             // fills a missing entry.
-            return c.Bind(section, key, def, en ? descEn : descEs);
+            var entry = c.Bind(section, key, def, en ? descEn : descEs);
+            if (oldSection == section && oldKey == key) return entry;
+            // A value stored under the Spanish names moves to the English entry, unless that entry
+            // already holds a value of its own; the Spanish entry then leaves the file.
+            var old = c.Bind(oldSection, oldKey, def, descEs);
+            var same = System.Collections.Generic.EqualityComparer<T>.Default;
+            if (!same.Equals(old.Value, def) && same.Equals(entry.Value, def)) entry.Value = old.Value;
+            c.Remove(old.Definition);
+            c.Save();
+            return entry;
         }
     }
 }

@@ -95,8 +95,12 @@ namespace BurrowWolf
             Size = ConfigBinder.Bind(c, "Aspecto", "Tamano", 1.25f,
                 "Escala del lobo (1 = unos 2 m de largo).",
                 "Wolf scale (1 = about 2 m long).");
+            // Set once the old defaults have been bumped, so a value chosen after that stays.
+            var bumped = ConfigBinder.Bind(c, "Interno", "ValoresActualizados", false,
+                "No editar: se activa tras actualizar una vez los valores por defecto antiguos.",
+                "Do not edit: turns on once the old default values have been updated.");
             // One-time bump for configs written with the old 1.0 default.
-            if (Mathf.Approximately(Size.Value, 1f)) Size.Value = 1.25f;
+            if (!bumped.Value && Mathf.Approximately(Size.Value, 1f)) Size.Value = 1.25f;
             DesertMoons = ConfigBinder.Bind(c, "Aspecto", "LunasDesierto", "Assurance,Offense",
                 "Lunas desérticas (separadas por coma). Muchas usan el mismo suelo que las rocosas, asi que aqui se indica cuales llevan la variante desierto.",
                 "Desert moons (comma separated). Many share the same ground tag as rocky moons, so this list says which ones use the desert variant.");
@@ -144,11 +148,12 @@ namespace BurrowWolf
             PerceptionRadius = ConfigBinder.Bind(c, "Caza", "RadioPercepcion", 40f,
                 "Distancia (m) a la que siente las vibraciones de los pasos.", "Distance (m) at which it feels footstep vibrations.");
             // One-time bumps for configs written with the old defaults.
-            if (Mathf.Approximately(CommitTime.Value, 0.8f)) CommitTime.Value = 0.6f;
-            if (MaxWolves.Value == 2) MaxWolves.Value = 3;
-            if (Mathf.Approximately(RecoverMin.Value, 12f)) RecoverMin.Value = 8f;
-            if (Mathf.Approximately(RecoverMax.Value, 20f)) RecoverMax.Value = 14f;
-            if (Mathf.Approximately(PerceptionRadius.Value, 32f)) PerceptionRadius.Value = 40f;
+            if (!bumped.Value && Mathf.Approximately(CommitTime.Value, 0.8f)) CommitTime.Value = 0.6f;
+            if (!bumped.Value && MaxWolves.Value == 2) MaxWolves.Value = 3;
+            if (!bumped.Value && Mathf.Approximately(RecoverMin.Value, 12f)) RecoverMin.Value = 8f;
+            if (!bumped.Value && Mathf.Approximately(RecoverMax.Value, 20f)) RecoverMax.Value = 14f;
+            if (!bumped.Value && Mathf.Approximately(PerceptionRadius.Value, 32f)) PerceptionRadius.Value = 40f;
+            bumped.Value = true;
             ScanWhileBuried = ConfigBinder.Bind(c, "Caza", "EscanerEnterrado", false,
                 "Si el escaner lo detecta mientras esta enterrado. Apagado = hay que reconocer la cresta a simple vista.",
                 "Whether the scanner detects it while buried. Off = you must recognize the crest by eye.");

@@ -115,12 +115,13 @@ namespace BurrowWolf
         }
 
         /// <summary>
-        /// Only zeroes targets; Update fades and stops the loops, while sfx and howl one-shots play
-        /// on.
+        /// Only zeroes targets and forgets the ambient key, so the next Ambient call restarts its
+        /// loop; Update fades and stops the loops, while sfx and howl one-shots play on.
         /// </summary>
         internal void StopAll()
         {
             ambientTarget = 0f;
+            ambientKey = null;
             stressLevel = 0f;
         }
     }

@@ -1521,10 +1521,13 @@ namespace BurrowWolf
             leapKilled = killed;
 
             // El golpe llega un tiempo de red después del salto.
-            if (state != WolfState.Leap && !(state == WolfState.DigDown && stateTime < 0.2f)) return;
+            bool late = state == WolfState.Retreat && stateTime < 0.2f;
+            if (state != WolfState.Leap && !late && !(state == WolfState.DigDown && stateTime < 0.2f)) return;
             leapHit = true;
             leapVictim = player;
             WolfNet.Broadcast(new WolfNet.Packet { Type = WolfNet.MessageKind.HitConfirm, TargetId = NetworkObjectId, Number = player }, false);
+            // A bite reported just after the leap ended as a miss turns it into a hit.
+            if (late) EndLeap();
         }
 
         int CountWatchers()

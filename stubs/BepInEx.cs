@@ -229,6 +229,13 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        // Unbinds an entry; it leaves the file at the next save.
+        public bool Remove(ConfigDefinition key)
+        {
+            order.Remove(key);
+            return entries.Remove(key);
+        }
+
         // Stand-in for an in-game config editor: sets a bound entry from text.
         public bool TrySet(string section, string key, string text)
         {

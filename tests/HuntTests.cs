@@ -337,6 +337,11 @@ namespace BurrowWolf.Tests
             World.Run(0.26f);
             World.Deliver(0, WolfNet.MessageKind.HitMe, id);
             Assert.Equal(2, Confirms());
+            Leap();
+            Assert.True(World.RunUntil(() => w.state == S.Retreat, 2f));
+            World.Deliver(0, WolfNet.MessageKind.HitMe, id);
+            Assert.Equal(3, Confirms());
+            Assert.True(World.RunUntil(() => w.state == S.DigDown, 0.5f));
         }
 
         [Fact]

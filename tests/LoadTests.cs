@@ -74,7 +74,7 @@ namespace BurrowWolf.Tests
         public void ConfigBinderTranslatesKnownNamesAndKeepsStoredValues()
         {
             string path = Path.Combine(Temp(), "t.cfg");
-            File.WriteAllText(path, "[Hunting]\nLeapWindup = 0.7\n");
+            File.WriteAllText(path, "[Hunting]\nLeapWindup = 0.7\n\n[Caza]\nPreparacionSalto = 0.9\nDano = 45\n");
             var c = new ConfigFile(path, true);
             var e = ConfigBinder.Bind(c, "Caza", "PreparacionSalto", 0.6f, "es", "en text");
             Assert.Equal("Hunting.LeapWindup", e.Definition.ToString());
@@ -83,6 +83,7 @@ namespace BurrowWolf.Tests
             var u = ConfigBinder.Bind(c, "Otra", "Clave", 4, "es", "en");
             Assert.Equal("Otra.Clave", u.Definition.ToString());
             Assert.Equal(4, u.Value);
+            Assert.Equal(45, ConfigBinder.Bind(c, "Caza", "Dano", 30, "es", "en").Value);
             string file = File.ReadAllText(path);
             Assert.Contains("[Otra]", file);
             Assert.DoesNotContain("Caza", file);
