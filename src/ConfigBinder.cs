@@ -67,10 +67,9 @@ namespace BurrowWolf
             if (EN && Sections.TryGetValue(section, out s)) section = s;
             string k;
             if (EN && Keys.TryGetValue(key, out k)) key = k;
-            bool en = EN;
             // BepInEx keeps a value already stored under this section and key; the default only
             // fills a missing entry.
-            var entry = c.Bind(section, key, def, en ? descEn : descEs);
+            var entry = c.Bind(section, key, def, EN ? descEn : descEs);
             if (oldSection == section && oldKey == key) return entry;
             // A value stored under the Spanish names moves to the English entry, unless that entry
             // already holds a value of its own; the Spanish entry then leaves the file.

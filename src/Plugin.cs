@@ -197,8 +197,7 @@ namespace BurrowWolf
                 // leading underscore with no text before it never splits.
                 int dash = name.LastIndexOf('_');
                 string key;
-                int dummy;
-                if (dash > 0 && int.TryParse(name.Substring(dash + 1), out dummy))
+                if (dash > 0 && int.TryParse(name.Substring(dash + 1), out _))
                     key = name.Substring(0, dash);
                 else key = name;
                 AudioClip clip = LoadClip(path);

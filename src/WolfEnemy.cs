@@ -1752,7 +1752,7 @@ namespace BurrowWolf
             lastVisPos = transform.position;
             lastVisYaw = yaw;
 
-            if (stateTime < 0.4f) return; // termina la sacudida
+            if (stateTime < RecoilTime) return; // termina la sacudida
 
             Visual.Locomotion(visSpeed);
 
@@ -1827,7 +1827,7 @@ namespace BurrowWolf
                 case WolfState.Commit:
                     v.PitchTarget = -6f; v.ForwardTarget = 0f; // el cuerpo ya mira al jugador
                     v.PitchSpeed = 60f; v.ForwardSpeed = 2f;
-                    v.SetBury(0.4f, 3f, 0f);
+                    v.SetBury(SnoutDepth, 3f, 0f);
                     v.BristleTarget = 0.4f; v.ContractTarget = 1f; v.MotionTarget = 1f; v.HideTailTarget = 1f;
                     v.PlayThen("emerge", 0.08f, 1f, "peek", 0.15f, 1f);
                     WolfFX.Burst(fxPos, variant, 0.6f);

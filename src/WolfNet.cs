@@ -60,8 +60,7 @@ namespace BurrowWolf
             // order must match OnMsg exactly.
             using (var w = new FastBufferWriter(80, Allocator.Temp))
             {
-                byte t = (byte)p.Type;
-                w.WriteValueSafe(t);
+                w.WriteValueSafe((byte)p.Type);
                 w.WriteValueSafe(p.Number);
                 w.WriteValueSafe(p.Extra);
                 w.WriteValueSafe(p.Strength);
@@ -108,8 +107,8 @@ namespace BurrowWolf
             r.ReadValueSafe(out p.TargetId);
             // Mensajes del servidor ignorados si llegaron de un cliente (y al
             // revés): nadie finge estar mirando o reparte estado desde fuera.
-            if ((byte)p.Type < 20 && sender != NetworkManager.ServerClientId) return;
-            if ((byte)p.Type >= 20 && !IsServer) return;
+            if (p.Type < MessageKind.Watch && sender != NetworkManager.ServerClientId) return;
+            if (p.Type >= MessageKind.Watch && !IsServer) return;
             Handle(sender, p);
         }
 
