@@ -131,15 +131,15 @@ namespace BurrowWolf
         {
             StartOfRound sor = StartOfRound.Instance;
             if (!MoonAllowed(sor.currentLevel)) return;
-            var locals = GameNetworkManager.Instance?.localPlayerController;
-            if (Plugin.TestMode.Value && locals != null)
+            var local = GameNetworkManager.Instance?.localPlayerController;
+            if (Plugin.TestMode.Value && local != null)
             {
                 // Ahead of where the player faces, pulled back to ground that
                 // can actually be drilled.
-                Vector3 fwd = locals.transform.forward;
+                Vector3 fwd = local.transform.forward;
                 fwd.y = 0f; fwd.Normalize();
                 // At least 8 m ahead, so the default 7 becomes 8.
-                Vector3 aim = locals.transform.position + fwd * Mathf.Max(8f, Plugin.TestDistance.Value);
+                Vector3 aim = local.transform.position + fwd * Mathf.Max(8f, Plugin.TestDistance.Value);
                 Vector3 fixedAim = aim;
                 // Try zero samples the aim point itself; each later try scatters up to 0.6 m
                 // farther, about 23 m by the 40th.
@@ -180,17 +180,17 @@ namespace BurrowWolf
             foreach (GameObject node in nodes)
             {
                 if (node == null) continue;
-                Vector3 select = node.transform.position;
+                Vector3 nodePos = node.transform.position;
                 // Ship distance is measured from the node, not from the adjusted burrow point.
-                if (Vector3.Distance(select, ship) < Plugin.ShipDistance.Value) continue;
-                if (!WolfTerrain.CanBurrow(select, out Vector3 p)) continue;
+                if (Vector3.Distance(nodePos, ship) < Plugin.ShipDistance.Value) continue;
+                if (!WolfTerrain.CanBurrow(nodePos, out Vector3 p)) continue;
 
                 // Prefer wide ground (only diggable tiles count) with some
                 // grass around, near the ship-entrance route (intercepts
                 // people coming through the main door).
-                Dictionary<string, int> cen = WolfTerrain.Census(p, 15f, 5);
+                Dictionary<string, int> census = WolfTerrain.Census(p, 15f, 5);
                 int total = 0, open = 0, grass = 0;
-                foreach (KeyValuePair<string, int> c in cen)
+                foreach (KeyValuePair<string, int> c in census)
                 {
                     total += c.Value;
                     if (WolfTerrain.Diggable(c.Key)) open += c.Value;

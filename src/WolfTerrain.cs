@@ -203,9 +203,9 @@ namespace BurrowWolf
             // A forced value counts only if it is a known variant. It returns before the desert
             // override, so that override never changes it.
             if (System.Array.IndexOf(WolfAssets.Variants, forced) >= 0) return forced;
-            var sue = Census(center, radius);
+            var suelos = Census(center, radius);
             var grupos = new Dictionary<string, int>();
-            foreach (var kv in sue)
+            foreach (var kv in suelos)
             {
                 var v = VariantForTag(kv.Key);
                 if (v != null) grupos[v] = (grupos.TryGetValue(v, out int n) ? n : 0) + kv.Value;
@@ -218,7 +218,7 @@ namespace BurrowWolf
             // Roca y tierra pasan a desierto en las lunas desérticas.
             if ((elegida == "roca" || elegida == "tierra") && MoonIsDesert()) elegida = "desierto";
             // Log de la elección por si una luna conocida se cuela en "tierra".
-            Plugin.Log.LogInfo($"[BurrowWolf] Suelo del territorio en {center}: {Fmt(sue)} -> variante {elegida}");
+            Plugin.Log.LogInfo($"[BurrowWolf] Suelo del territorio en {center}: {Fmt(suelos)} -> variante {elegida}");
             return elegida;
         }
 
