@@ -562,10 +562,10 @@ namespace BurrowWolf
                     // Walking pace (3.5 m/s) scores 1. At that pace and half the perception radius
                     // the stimulus is 0.5. Crouching multiplies it by 0.4. While moving, each unit
                     // of carryWeight above 1 adds 0.6.
-                    float base_ = tr.Speed / 3.5f;                 // andar = 1
-                    if (pl.isCrouching) base_ *= 0.4f;             // al agacharse se reduce
-                    if (tr.Speed > 0.5f) base_ += Mathf.Max(0f, pl.carryWeight - 1f) * 0.6f;
-                    stim = base_ * (1f - dist / perc);
+                    float raw = tr.Speed / 3.5f;                 // andar = 1
+                    if (pl.isCrouching) raw *= 0.4f;             // al agacharse se reduce
+                    if (tr.Speed > 0.5f) raw += Mathf.Max(0f, pl.carryWeight - 1f) * 0.6f;
+                    stim = raw * (1f - dist / perc);
                 }
 
                 // Cerca y con rastro reciente cuenta aunque esté quieto.
